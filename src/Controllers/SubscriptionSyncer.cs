@@ -70,7 +70,7 @@ namespace Ixnevia.Subscriptions.Logic
 		{
 			using (SubscriptionController subscriptionController = new SubscriptionController(_loginService, _repository))
 			{
-				SubscriptionResult result = await subscriptionController.GetUserSubscriptions(_loginService.Username, manualSync: false, checkPubKey: true);
+				SubscriptionResult result = await subscriptionController.GetUserSubscriptions(_loginService.Username, all: false, detailed: true);
 
 				if (!result.Success)
 				{
