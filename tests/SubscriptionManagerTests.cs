@@ -93,12 +93,13 @@ namespace Ixnevia.Subscriptions.Tests
 			SubscriptionResult active = await client.Manager.GetSubscriptionsFromServer(all: false, detailed: false);
 			Assert.True(active.Success);
 			Assert.Null(Assert.Single(active.Subscriptions).Plan);
+			Assert.Single(client.Manager.GetAllSubscriptions());
 
 			SubscriptionResult all = await client.Manager.GetSubscriptionsFromServer(all: true, detailed: true);
 			Assert.Equal(2, all.Subscriptions.Count);
 			Assert.All(all.Subscriptions, sub => Assert.NotNull(sub.Plan));
 			Assert.Equal(Subscription.eState.Cancelled, all.Subscriptions.Find(sub => sub == alerts).State);
-			Assert.Equal(2, client.Manager.GetAllSubscriptions().Count);
+			Assert.Equal(Subscription.eState.Cancelled, client.Manager.GetAllSubscriptions().Find(sub => sub == alerts).State);
 		}
 
 		[Fact]
