@@ -118,10 +118,15 @@ namespace Ixnevia.Subscriptions.Tests
 		}
 
 		[Fact]
-		public async Task RenewSubscription_Paid_MakesTheCancelledSubscriptionActive()
+		public async Task RenewSubscription_DeclinedReportsItsError_PaidMakesTheCancelledSubscriptionActive()
 		{
 			Client client = new Client(_service, "fin");
 			Subscription paid = await client.Subscribe(kChartsPlan);
+			TaskCompletionSource<(Subscription, string)> declined = new TaskCompletionSource<(Subscription, string)>();
+			client.Manager.RenewSubscription(paid.SubscriptionID, (sub, error) => declined.TrySetResult((sub, error)));
+			await _service.Decline("fin", "card declined");
+			Assert.Equal((null, "card declined"), await declined.Task.WaitAsync(Client.kTimeout));
+
 			await client.Manager.CancelSubscription(paid.SubscriptionID);
 			TaskCompletionSource<(Subscription, string)> result = new TaskCompletionSource<(Subscription, string)>();
 

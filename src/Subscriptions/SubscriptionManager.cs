@@ -250,7 +250,7 @@ namespace Ixnevia.Subscriptions
                     subscription = syncResult.Subscriptions.FirstOrDefault(x => x.SubscriptionID == result.Params.id);
                 }
 
-                if (!result.Success && subscription == null)
+                if (!result.Success)
                 {
                     callback?.Invoke(null, result.Error);
                     return;
