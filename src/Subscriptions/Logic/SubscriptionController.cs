@@ -191,7 +191,7 @@ namespace Ixnevia.Subscriptions.Logic
         public override void Dispose()
         {
             _callback = null;
-            _loginService.LogActionPerformed -= NewLoginService_LogActionPerformed;
+            _loginService.LogActionPerformed -= _loginService_LogActionPerformed;
             base.Dispose();
         }
 
@@ -200,12 +200,12 @@ namespace Ixnevia.Subscriptions.Logic
             _loginService = loginService;
             _token = loginService.EncodedToken;
             _repository = repository;
-            _loginService.LogActionPerformed += NewLoginService_LogActionPerformed;
+            _loginService.LogActionPerformed += _loginService_LogActionPerformed;
         }
 
-        private async Task<SubscribeResult> Perform(string tokenUrl, string baseUrl, Actions.SubscriptionsParams parametes, ResultDelegate callback)
+        private async Task<SubscribeResult> Perform(string tokenUrl, string baseUrl, Actions.SubscriptionsParams parameters, ResultDelegate callback)
         {
-            string pubSubToken = await GetToken(tokenUrl, parametes.id);
+            string pubSubToken = await GetToken(tokenUrl, parameters.id);
             lock (_sync)
             {
                 if (string.IsNullOrEmpty(pubSubToken))
@@ -220,14 +220,14 @@ namespace Ixnevia.Subscriptions.Logic
                     return new SubscribeResult(false, error);
                 }
 
-                if (!OpenPage(baseUrl, parametes, pubSubToken))
+                if (!OpenPage(baseUrl, parameters, pubSubToken))
                 {
                     var error = eSubscribeResult.OpenSubscriptionPageError;
                     return new SubscribeResult(false, error);
                 }
 
                 _callback = callback;
-                _params = parametes;
+                _params = parameters;
                 return new SubscribeResult(true);
             }
         }
@@ -298,9 +298,9 @@ namespace Ixnevia.Subscriptions.Logic
             return output;
         }
 
-        private async Task<string> GetToken(string urlForamt, int id)
+        private async Task<string> GetToken(string urlFormat, int id)
         {
-            var response = await _apiRequest.GetAsync(string.Format(urlForamt, id));
+            var response = await _apiRequest.GetAsync(string.Format(urlFormat, id));
             if (!response.Key.Success)
             {
                 _logger.LogError("Failed to get Ixnevia token: " + response.Value);
@@ -378,7 +378,7 @@ namespace Ixnevia.Subscriptions.Logic
             return base.OpenUrlInDefaultBrowser(uri);
         }
 
-        private void NewLoginService_LogActionPerformed(string username)
+        private void _loginService_LogActionPerformed(string username)
         {
             if (!_loginService.LoggedIn)
             {

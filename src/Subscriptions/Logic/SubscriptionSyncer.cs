@@ -21,7 +21,7 @@ namespace Ixnevia.Subscriptions.Logic
 		SleepAwareTimer _syncTimer;
 
 		readonly TimeSpan kSyncDelay = new TimeSpan(4, 0, 0); // every 4 hours
-		int syncRetryTimer = 10000; // in milliseconds
+		int _syncRetryDelay = 10000; // in milliseconds
 
 		public event Action<Subscription> SubscriptionChanged;
 
@@ -129,14 +129,14 @@ namespace Ixnevia.Subscriptions.Logic
 			bool stopRetrying = false;
 			while (!stopRetrying)
 			{
-				SubscriptionResult taskRes = (await Task.Delay(syncRetryTimer).ContinueWith((t) => SyncSubscriptions())).Result;
-				if (taskRes.Success || syncRetryTimer >= 1280000)
+				SubscriptionResult taskRes = (await Task.Delay(_syncRetryDelay).ContinueWith((t) => SyncSubscriptions())).Result;
+				if (taskRes.Success || _syncRetryDelay >= 1280000)
 				{
 					stopRetrying = true;
-					syncRetryTimer = 10000;
+					_syncRetryDelay = 10000;
 				}
 				else
-					syncRetryTimer *= 2;
+					_syncRetryDelay *= 2;
 			}
 		}
 

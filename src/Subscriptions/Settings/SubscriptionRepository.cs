@@ -34,7 +34,7 @@ namespace Ixnevia.Subscriptions.Settings
                 return false;
             }
 
-            string subsSettingsKeyV2 = getExtensionSubscriptionSettingsKeyV2(username, extensionId);
+            string subsSettingsKeyV2 = GetExtensionSubscriptionSettingsKeyV2(username, extensionId);
             IEnumerable<SubscriptionSettings> subList = _settings.Get<IEnumerable<SubscriptionSettings>>(subsSettingsKeyV2);
             
             if (subList == null)
@@ -52,7 +52,7 @@ namespace Ixnevia.Subscriptions.Settings
                 }
             }
 
-            string subsSettingsKey = getExtensionSubscriptionSettingsKey(username, extensionId);
+            string subsSettingsKey = GetExtensionSubscriptionSettingsKey(username, extensionId);
             IEnumerable<string> validSubList = _settings.Get<IEnumerable<string>>(subsSettingsKey);
             
             // Need to verify list is not null, else will fail on exception at Subscription validation.
@@ -291,7 +291,7 @@ namespace Ixnevia.Subscriptions.Settings
                 return false;
             }
 
-            if(_cachesPublicKeys.ContainsKey(username) && _cachesPublicKeys[username].PublicKey == publicKey)
+            if(_cachedPublicKeys.ContainsKey(username) && _cachedPublicKeys[username].PublicKey == publicKey)
             {
                 return true;
             }
@@ -300,7 +300,7 @@ namespace Ixnevia.Subscriptions.Settings
             {
                 if(!string.IsNullOrEmpty(publicKey))
                 {
-                    _cachesPublicKeys[username] = new RSAPublicKey(publicKey);
+                    _cachedPublicKeys[username] = new RSAPublicKey(publicKey);
                 }
             }
             catch(Exception e)
@@ -313,7 +313,7 @@ namespace Ixnevia.Subscriptions.Settings
 
         private bool UpdateExtensionSubscriptions(string username, string extensionId, List<Subscription> subs)
         {
-            string subsKeyV2 = getExtensionSubscriptionSettingsKeyV2(username, extensionId);
+            string subsKeyV2 = GetExtensionSubscriptionSettingsKeyV2(username, extensionId);
             IEnumerable<SubscriptionSettings> subPlans = subs.Select(sub => new SubscriptionSettings(sub.Token, sub.Plan));
 
             try
@@ -331,8 +331,8 @@ namespace Ixnevia.Subscriptions.Settings
 
         private bool DeleteExtensionSubscriptions(string username, string extensionId)
         {
-            string subsKey = getExtensionSubscriptionSettingsKey(username, extensionId);
-            string subsKeyV2 = getExtensionSubscriptionSettingsKeyV2(username, extensionId);
+            string subsKey = GetExtensionSubscriptionSettingsKey(username, extensionId);
+            string subsKeyV2 = GetExtensionSubscriptionSettingsKeyV2(username, extensionId);
 
             try
             {
@@ -363,18 +363,18 @@ namespace Ixnevia.Subscriptions.Settings
         {
             try
             {
-                IPublicKey cachePublicKey = null;
+                IPublicKey cachedPublicKey = null;
                 JwtToken t = null;
-                if(_cachesPublicKeys.TryGetValue(username , out cachePublicKey) && cachePublicKey != null)
+                if(_cachedPublicKeys.TryGetValue(username , out cachedPublicKey) && cachedPublicKey != null)
                 {
-                    t = JwtToken.Create(token, cachePublicKey);
+                    t = JwtToken.Create(token, cachedPublicKey);
                 }
                 else
                 {
-                    t = JwtToken.Create(token, GetPublicKey(username), out cachePublicKey);
-                    if (cachePublicKey != null)
+                    t = JwtToken.Create(token, GetPublicKey(username), out cachedPublicKey);
+                    if (cachedPublicKey != null)
                     {
-                        _cachesPublicKeys[username] = cachePublicKey;
+                        _cachedPublicKeys[username] = cachedPublicKey;
                     }
                 }
 
@@ -410,14 +410,14 @@ namespace Ixnevia.Subscriptions.Settings
             return _settings == null;
         }
 
-        private string getExtensionSubscriptionSettingsKey(string username, string uid)
+        private string GetExtensionSubscriptionSettingsKey(string username, string extensionId)
         {
-            return string.Format(kExtensionSubscriptionSettings, username, uid);
+            return string.Format(kExtensionSubscriptionSettings, username, extensionId);
         }
 
-        private string getExtensionSubscriptionSettingsKeyV2(string username, string uid)
+        private string GetExtensionSubscriptionSettingsKeyV2(string username, string extensionId)
         {
-            return string.Format(kExtensionSubscriptionSettingsV2, username, uid);
+            return string.Format(kExtensionSubscriptionSettingsV2, username, extensionId);
         }
 
         private const string kSubscriptionSettingsNamespace = "subs";
@@ -429,7 +429,7 @@ namespace Ixnevia.Subscriptions.Settings
         private const string kExtensionSubscriptionSettingsV2 = "subs.{0}.{1}.v2"; // (*username, *extensionId)
 
         private static readonly ILogger _logger = LogHelper.GetLogger();
-        private static Dictionary<string, IPublicKey> _cachesPublicKeys = new Dictionary<string, IPublicKey>();
+        private static Dictionary<string, IPublicKey> _cachedPublicKeys = new Dictionary<string, IPublicKey>();
 
 
         private readonly IGenericSettingManager _settings;
