@@ -18,12 +18,12 @@ namespace Ixnevia.Subscriptions.Logic
     internal class SubscriptionController : PubSubBase
     {
         protected const string kSubscriptionBaseUrl = "https://subscriptions.service.example";
-        protected const string kSubscriptionsUserUrl = "https://subscriptions.service.example/subscriptions?all={0}&detailed={1}";
-        protected const string kSubscriptionSubscribeTokenUrl = "https://subscriptions.service.example/token/subscribe?plan_id={0}";
-        protected const string kSubscriptionSubscribeUrl = "https://subscriptions.service.example/pages/subscribe?plan_id={0}&token={1}&muid={2}";
-        protected const string kSubscriptionCancelUrl = "https://subscriptions.service.example/subscriptions/{0}?all={1}&detailed={2}";
-        protected const string kSubscriptionRenewTokenUrl = "https://subscriptions.service.example/token/renew?subscription_id={0}";
-        protected const string kSubscriptionRenewUrl = "https://subscriptions.service.example/pages/renew?subscription_id={0}&token={1}&muid={2}";
+        protected const string kSubscriptionsUserUrl = kSubscriptionBaseUrl + "/subscriptions?all={0}&detailed={1}";
+        protected const string kSubscriptionSubscribeTokenUrl = kSubscriptionBaseUrl + "/token/subscribe?plan_id={0}";
+        protected const string kSubscriptionSubscribeUrl = kSubscriptionBaseUrl + "/pages/subscribe?plan_id={0}&token={1}&muid={2}";
+        protected const string kSubscriptionCancelUrl = kSubscriptionBaseUrl + "/subscriptions/{0}?all={1}&detailed={2}";
+        protected const string kSubscriptionRenewTokenUrl = kSubscriptionBaseUrl + "/token/renew?subscription_id={0}";
+        protected const string kSubscriptionRenewUrl = kSubscriptionBaseUrl + "/pages/renew?subscription_id={0}&token={1}&muid={2}";
 
         private readonly ILoginService _loginService;
 
@@ -34,9 +34,9 @@ namespace Ixnevia.Subscriptions.Logic
         public event Action SubscriptionActionInterrupted;
 
         private ResultDelegate _callback;
-        private Actions.SubscriptionsParams _params;
+        private SubscriptionsParams _params;
 
-        public async Task<SubscribeResult> PerformSubscription(Actions.SubscriptionsParams subscribeParams, ResultDelegate callback)
+        public async Task<SubscribeResult> PerformSubscription(SubscriptionsParams subscribeParams, ResultDelegate callback)
         {
             if (string.IsNullOrEmpty(subscribeParams.encodedUserToken))
             {
@@ -46,7 +46,7 @@ namespace Ixnevia.Subscriptions.Logic
             return await Perform(kSubscriptionSubscribeTokenUrl, kSubscriptionSubscribeUrl, subscribeParams, callback);
         }
 
-        public async Task<SubscribeResult> RenewUserSubscription(Actions.SubscriptionsParams renewParams, ResultDelegate callback)
+        public async Task<SubscribeResult> RenewUserSubscription(SubscriptionsParams renewParams, ResultDelegate callback)
         {
             if (string.IsNullOrEmpty(_token))
             {
@@ -77,7 +77,7 @@ namespace Ixnevia.Subscriptions.Logic
         public async Task<SubscriptionResult> GetUserSubscriptions(string username, bool all = false, bool detailed = false)
         {
             _logger.LogInfo($"Trying to get user subscriptions. ({username})");
-            KeyValuePair<IxneVia.Client.CommonUtils.Web.RestApi.RestApiStatus, string> response = await _apiRequest.GetAsync(string.Format(kSubscriptionsUserUrl, all, detailed));
+            KeyValuePair<RestApiStatus, string> response = await _apiRequest.GetAsync(string.Format(kSubscriptionsUserUrl, all, detailed));
             if (!response.Key.Success)
             {
                 _logger.LogError($"Failed to get user subscriptions ({response.Key.ErrorCode} - {response.Key.StatusCode})");
@@ -203,27 +203,24 @@ namespace Ixnevia.Subscriptions.Logic
             _loginService.LogActionPerformed += _loginService_LogActionPerformed;
         }
 
-        private async Task<SubscribeResult> Perform(string tokenUrl, string baseUrl, Actions.SubscriptionsParams parameters, ResultDelegate callback)
+        private async Task<SubscribeResult> Perform(string tokenUrl, string baseUrl, SubscriptionsParams parameters, ResultDelegate callback)
         {
             string pubSubToken = await GetToken(tokenUrl, parameters.id);
             lock (_sync)
             {
                 if (string.IsNullOrEmpty(pubSubToken))
                 {
-                    var error = eSubscribeResult.SubscriptionTokenError;
-                    return new SubscribeResult(false, error);
+                    return new SubscribeResult(false, eSubscribeResult.SubscriptionTokenError);
                 }
 
                 if (!ConnectToWebSocket(pubSubToken))
                 {
-                    var error = eSubscribeResult.PubSubConnectionFailure;
-                    return new SubscribeResult(false, error);
+                    return new SubscribeResult(false, eSubscribeResult.PubSubConnectionFailure);
                 }
 
                 if (!OpenPage(baseUrl, parameters, pubSubToken))
                 {
-                    var error = eSubscribeResult.OpenSubscriptionPageError;
-                    return new SubscribeResult(false, error);
+                    return new SubscribeResult(false, eSubscribeResult.OpenSubscriptionPageError);
                 }
 
                 _callback = callback;
@@ -372,7 +369,7 @@ namespace Ixnevia.Subscriptions.Logic
             }
         }
 
-        private bool OpenPage(string baseUrl, Actions.SubscriptionsParams param, string token)
+        private bool OpenPage(string baseUrl, SubscriptionsParams param, string token)
         {
             string uri = string.Format(baseUrl, param.id, token, param.muid);
             return base.OpenUrlInDefaultBrowser(uri);
